@@ -24,6 +24,11 @@ namespace StandInPbx
         readonly List<PresenceState> _States;
         PresenceState _Current;
 
+        /// <summary>
+        /// Each request as it arrives, after it is printed.
+        /// </summary>
+        public event Action<JObject> Received;
+
         public Pbx(Dictionary<string, string> options)
         {
             _Options = options;
@@ -65,7 +70,10 @@ namespace StandInPbx
             Console.WriteLine("< {0}", message.Length > 300 ? message.Substring(0, 300) + "..." : message);
             try
             {
-                Handle(session, JObject.Parse(message));
+                JObject request = JObject.Parse(message);
+                if (Received != null)
+                    Received(request);
+                Handle(session, request);
             }
             catch (Exception ex)
             {

@@ -58,7 +58,14 @@ namespace SuperSocket.WebSocket
         internal WebSocketServer Server { get; set; }
         internal WebSocketSession Session { get; private set; }
 
-        internal void SendText(string message) { Send(message); }
+        /// <summary>
+        /// A session that has closed sends nothing.
+        /// </summary>
+        internal void SendText(string message)
+        {
+            if (State == WebSocketSharp.WebSocketState.Open)
+                Send(message);
+        }
 
         protected override void OnOpen()
         {
