@@ -7,9 +7,7 @@ namespace OutlookAddIn
     using Office = Microsoft.Office.Core;
     using Outlook = Microsoft.Office.Interop.Outlook;
     using System.Windows.Forms;
-    using Microsoft.Office.Tools.Common;
     using Microsoft.Office.Tools.Outlook;
-    using Config;
 
     public abstract partial class FolderHandler
     {
@@ -86,11 +84,11 @@ namespace OutlookAddIn
 
         protected string ExtractPhoneFromConv(Outlook.PostItem postItem)
         {
-            // The substring keeps the colon itself, e.g. "SMS:123" gives ":123"; with no colon the
-            // whole topic is returned.
+            // What follows the colon, e.g. "SMS:123" gives "123"; with no colon the whole topic is
+            // returned.
             int idx = postItem.ConversationTopic.IndexOf(':');
             if (idx > -1)
-                return postItem.ConversationTopic.Substring(idx);
+                return postItem.ConversationTopic.Substring(idx + 1);
             else
                 return postItem.ConversationTopic;
         }

@@ -1,6 +1,5 @@
 namespace OutlookAddIn {
     using System;
-    using Microsoft.VisualStudio.Tools.Applications.Runtime;
     using Office = Microsoft.Office.Core;
     using Outlook = Microsoft.Office.Interop.Outlook;
     
