@@ -68,7 +68,7 @@ namespace IntegrationCenter
         }
 
         /// <summary>
-        /// Enables the outgoing items only while the status is InSystem, then narrows each to its
+        /// Enables the outgoing items only while the status is LoggedIn, then narrows each to its
         /// own setting; items without a Tag are never touched.
         /// </summary>
         public void CheckMenuEnabled(PBXCommunicatorStatus status)
@@ -80,7 +80,7 @@ namespace IntegrationCenter
                 {
                     if (TrayMenu.MenuItems[i].Tag.ToString().Contains(_OutgoingMenuItem))
                     {
-                        TrayMenu.MenuItems[i].Enabled = (status == PBXCommunicatorStatus.InSystem);
+                        TrayMenu.MenuItems[i].Enabled = (status == PBXCommunicatorStatus.LoggedIn);
                         if (TrayMenu.MenuItems[i].Enabled)
                         {
                             // Tag matching is case sensitive and by substring: "Outgoing call"
