@@ -111,8 +111,6 @@ namespace Microsoft.Office.Interop.Outlook
 
         internal Folders(Application application) { _Application = application; }
 
-        public int Count { get { return _Folders.Count; } }
-
         public MAPIFolder Add(string name, object type)
         {
             var folder = new Folder(_Application, name);
@@ -140,8 +138,6 @@ namespace Microsoft.Office.Interop.Outlook
         }
 
         public event ItemsEvents_ItemAddEventHandler ItemAdd;
-
-        public int Count { get { return _Items.Count; } }
 
         /// <summary>
         /// A new item that enters this folder when it is saved.
@@ -254,7 +250,7 @@ namespace Microsoft.Office.Interop.Outlook
         public bool Enabled { get; set; }
     }
 
-    public class Actions : IEnumerable
+    public class Actions
     {
         readonly List<Action> _Actions;
 
@@ -264,8 +260,6 @@ namespace Microsoft.Office.Interop.Outlook
         }
 
         public Action this[string name] { get { return _Actions.FirstOrDefault(a => a.Name == name); } }
-
-        public IEnumerator GetEnumerator() { return _Actions.GetEnumerator(); }
     }
 
     public class Attachment
@@ -277,8 +271,6 @@ namespace Microsoft.Office.Interop.Outlook
     public class Attachments : IEnumerable
     {
         readonly List<Attachment> _Attachments = new List<Attachment>();
-
-        public int Count { get { return _Attachments.Count; } }
 
         /// <summary>
         /// Attaches a copy of the file at the path given as source.
@@ -346,21 +338,16 @@ namespace Microsoft.Office.Interop.Outlook
         public object WordEditor { get; private set; }
     }
 
-    public class Inspectors : IEnumerable
+    public class Inspectors
     {
-        readonly List<Inspector> _Inspectors = new List<Inspector>();
-
         public event InspectorsEvents_NewInspectorEventHandler NewInspector;
 
         internal void Open(Inspector inspector)
         {
-            _Inspectors.Add(inspector);
             var handler = NewInspector;
             if (handler != null)
                 handler(inspector);
         }
-
-        public IEnumerator GetEnumerator() { return _Inspectors.GetEnumerator(); }
     }
 
     public class Explorer
@@ -372,7 +359,7 @@ namespace Microsoft.Office.Interop.Outlook
         public void ClearSelection() { Selection.Items.Clear(); }
     }
 
-    public class Selection : IEnumerable
+    public class Selection
     {
         internal List<object> Items { get; } = new List<object>();
 
@@ -382,8 +369,6 @@ namespace Microsoft.Office.Interop.Outlook
         /// 1-based, as in Outlook.
         /// </summary>
         public object this[object index] { get { return Items[(int)index - 1]; } }
-
-        public IEnumerator GetEnumerator() { return Items.GetEnumerator(); }
     }
 }
 

@@ -45,8 +45,6 @@ namespace SuperSocket.WebSocket
     {
         internal Behavior Behavior { get; set; }
 
-        public string SessionID { get { return Behavior.ID; } }
-
         public void Send(string message)
         {
             Behavior.SendText(message);
