@@ -32,6 +32,7 @@ namespace IntegrationCenter
         private static AppIntServer _IntServer;
         private static DispatcherTimer _PBXTimer;
         private static DispatcherTimer _UITimer;
+        private static string _LinkedConfig;
 
         public static string RememberedPhone { get; set; } = string.Empty;
         public static SmsStorageFolder TheStorageFolderSMS { get; private set; }
@@ -49,13 +50,7 @@ namespace IntegrationCenter
             string callNumber = e.Args.Length > 1 && e.Args[0] == "call" ? Uri.UnescapeDataString(e.Args[1].Substring(e.Args[1].IndexOf(':') + 1)) : null;
 
             _IntServer = new AppIntServer();
-            _IntServer.CommandHandlers[IntCommandName.Config] = (command, session) => _IntServer.Send(IntCommandName.Config, new ConfigData
-            {
-                Brand = settings.Brand,
-                EnableCall = settings.EnabledCall,
-                EnableSms = settings.EnabledSms,
-                EnableFax = settings.EnabledFax
-            }, session);
+            _IntServer.CommandHandlers[IntCommandName.Config] = (command, session) => _IntServer.Send(IntCommandName.Config, LinkConfig(), session);
             _IntServer.CommandHandlers[IntCommandName.OutgoingCall] = (command, session) => Dispatch(() => HandleOutgoingCall(command.RecipientPhoneNumber));
             _IntServer.CommandHandlers[IntCommandName.OutgoingSms] = (command, session) => Dispatch(() => HandleOutgoingSms(command.RecipientPhoneNumber, command.Text));
             _IntServer.CommandHandlers[IntCommandName.OutgoingFax] = (command, session) => Dispatch(() => ShowOutgoingFax(command.RecipientPhoneNumber, command.RecipientName));
@@ -97,6 +92,15 @@ namespace IntegrationCenter
                 HandleOutgoingCall(callNumber);
         }
 
+        /// <summary>
+        /// What the add-in is told: brand and features come with the PBX login.
+        /// </summary>
+        private static ConfigData LinkConfig()
+        {
+            General settings = General.Get();
+            return new ConfigData { Brand = settings.Brand, EnableCall = settings.EnabledCall, EnableSms = settings.EnabledSms, EnableFax = settings.EnabledFax };
+        }
+
         private static void Dispatch(Action action)
         {
             Current.Dispatcher.BeginInvoke(action);
@@ -117,10 +121,16 @@ namespace IntegrationCenter
         }
 
         /// <summary>
-        /// Menu and tray icon follow the PBX status and presence state.
+        /// Menu and tray icon follow the PBX status and presence state; a changed config goes to
+        /// every linked add-in.
         /// </summary>
         private static void UpdateUI()
         {
+            ConfigData config = LinkConfig();
+            string linkedConfig = JsonConvert.SerializeObject(config);
+            if (linkedConfig != _LinkedConfig)
+                _IntServer.Send(IntCommandName.Config, config, null);
+            _LinkedConfig = linkedConfig;
             PBXCommunicator.PBXCommunicator pbx = PBX;
             string state = pbx.CurrentPresenceState != null ? pbx.CurrentPresenceState.Type : string.Empty;
             _MenuManager.CheckMenuEnabled(pbx.Status);
@@ -191,11 +201,12 @@ namespace IntegrationCenter
         }
 
         /// <summary>
-        /// Dials at once when AutoCallOnClick is on, otherwise opens the call form with the number.
+        /// Dials at once when AutoCallOnClick is on and the PBX login is done, otherwise opens the
+        /// call form with the number.
         /// </summary>
         private static void HandleOutgoingCall(string number)
         {
-            if (General.Get().AutoCallOnClick > 0 && !string.IsNullOrEmpty(number))
+            if (General.Get().AutoCallOnClick > 0 && !string.IsNullOrEmpty(number) && PBX.Status == PBXCommunicatorStatus.LoggedIn)
                 PBX.OutgoingCall(number);
             else
                 ShowOutgoingCall(number);
