@@ -1,5 +1,5 @@
 // Stand-in phone system (PBX): a WebSocket server on stubs/SuperSocket that speaks the protocol
-// PBXCommunicator speaks (shared/PROJECT.md), answering from its own state. Not the real PBX.
+// PBXCommunicator speaks (004_PBXCommunicator), answering from its own state. Not the real PBX.
 using System;
 using System.Collections.Generic;
 using System.IO;
