@@ -149,10 +149,9 @@ namespace Tests
         {
             LogIn();
             _Comm.OnTimer();
-            Assert.True(Helpers.WaitFor(() => _State.State.LastPing > 0));
             var saved = new StateStorage(_StateFile);
-            saved.Read();
-            Assert.Equal(_State.State.LastPing, saved.State.LastPing);
+            // The ping's time is kept in memory before the file is written.
+            Assert.True(Helpers.WaitFor(() => { saved.Read(); return _State.State.LastPing > 0 && saved.State.LastPing == _State.State.LastPing; }));
 
             _Pbx.Stop();
             Assert.True(Helpers.WaitFor(() => _Comm.Status == PBXCommunicatorStatus.Disconnected));
