@@ -145,6 +145,45 @@ namespace Tests
         }
 
         [Fact]
+        public void PushesAndSmsWithNoHandlerOrSenderLeaveTheLinkUp()
+        {
+            // Before login there are no SMS numbers to send from.
+            new Comm().OutgoingSms(null, "5557777", "hello");
+            LogIn();
+            _Pbx.HandleLine("sms 5559999 15550002 nobody listens");
+            _Pbx.HandleLine("call 5551234 Bob contact");
+            // The reply comes after both pushes.
+            _Comm.SetPresenceState("Away");
+            Assert.True(Helpers.WaitFor(() => _Comm.CurrentPresenceState.Type == "away"));
+            var calls = new ConcurrentQueue<InCallData>();
+            _Comm.IncomingCall += c => calls.Enqueue(c);
+            _Pbx.HandleLine("call 5554321 Carol contact");
+            Assert.True(Helpers.WaitFor(() => calls.Count == 1));
+            Assert.Equal("5554321", calls.Single().PhoneNumber);
+        }
+
+        [Fact]
+        public void OnTimerRetriesAFirstConnectThatHung()
+        {
+            // The PBX's port takes the connection but never answers the handshake.
+            _Pbx.Stop();
+            var hung = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, _Port);
+            hung.Start();
+            var accepted = hung.AcceptSocketAsync();
+            _Comm.Start("ws://localhost:" + _Port, "alice", "secret", _State);
+            Assert.True(accepted.Wait(5000));
+            hung.Stop();
+            StartPbx();
+            for (int i = 0; i < 20 && _Comm.Status != PBXCommunicatorStatus.LoggedIn; i++)
+            {
+                _Comm.OnTimer();
+                Helpers.WaitFor(() => _Comm.Status == PBXCommunicatorStatus.LoggedIn, 500);
+            }
+            Assert.Equal(PBXCommunicatorStatus.LoggedIn, _Comm.Status);
+            accepted.Result.Close();
+        }
+
+        [Fact]
         public void OnTimerPingsAndReconnectsWhenThePbxComesBack()
         {
             LogIn();
@@ -177,14 +216,16 @@ namespace Tests
                 JObject request = JObject.Parse(message);
                 if ((string)request["command"] == "login")
                     session.Send("{\"type\":\"auth\"}");
-                else if ((string)request["type"] == "call" && (string)request["command"] == "push")
-                    session.Send("{\"actionid\":\"" + (string)request["id"] + "\"," + replies.Dequeue() + "}");
+                else if ((string)request["command"] == "push")
+                    session.Send("{\"actionid\":\"" + (string)request["id"] + "\"," + ((string)request["type"] == "call" ? replies.Dequeue() : "\"status\":\"yes\"") + "}");
             };
             Assert.True(server.Setup(port) && server.Start());
             try
             {
                 _Comm.Start("ws://localhost:" + port, "alice", "secret", null);
                 Assert.True(Helpers.WaitFor(() => _Comm.Status == PBXCommunicatorStatus.LoggedIn));
+                // With no OutgoingSmsError handler the invalid reply is dropped.
+                _Comm.OutgoingSms("15550001", "5551234", "hi");
                 var errors = new ConcurrentQueue<string>();
                 _Comm.OutgoingCallError += e => errors.Enqueue(e);
                 for (int i = 0; i < 3; i++)

@@ -48,7 +48,8 @@ namespace PBXCommunicator
 
         /// <summary>
         /// One-shot reply handlers keyed by the action ID sent with each command; an entry is
-        /// removed as soon as its reply is handled.
+        /// removed as soon as its reply is handled, or when a new link opens. Both dictionaries are
+        /// used from the caller's and the socket's threads, under a lock on this one.
         /// </summary>
         private Dictionary<string, FuncCallback> _ActionCallbacks = new Dictionary<string, PBXCommunicator.FuncCallback>();
         /// <summary>
@@ -159,7 +160,8 @@ namespace PBXCommunicator
         }
 
         /// <summary>
-        /// Meant to be called on a regular interval. When disconnected it reconnects. When
+        /// Meant to be called on a regular interval. When disconnected, or still starting after a
+        /// first connect that failed, it reconnects. When
         /// connected it sends a ping, stores the ping time on success, and drops the link if
         /// nothing has arrived for longer than DisconnectTimeout ms.
         /// </summary>
@@ -169,6 +171,7 @@ namespace PBXCommunicator
 
             switch (Status)
             {
+                case PBXCommunicatorStatus.Starting:
                 case PBXCommunicatorStatus.Disconnected:
                     ConnectSocketClient();
                     break;
@@ -206,8 +209,8 @@ namespace PBXCommunicator
         public void OutgoingSms(string from, string number, string text)
         {
             // With no sender given, the first SMS number from login is used. SmsIds is set only
-            // after login with SMS enabled, so before that SmsIds is null and this line throws.
-            if (string.IsNullOrEmpty(from) && SmsIds.Count > 0)
+            // after login with SMS enabled; before that the SMS goes out with no sender.
+            if (string.IsNullOrEmpty(from) && SmsIds != null && SmsIds.Count > 0)
                 from = SmsIds[0].ToString();
             SendTypedCommand(new PBXCommand_SendSms(from, number, text), (resultDic) =>
             {
@@ -274,6 +277,8 @@ namespace PBXCommunicator
         {
             Status = PBXCommunicatorStatus.Connected;
             _LastDataReceived = DateTime.Now;
+            // No reply comes for a command sent before this link opened.
+            lock (_ActionCallbacks) _ActionCallbacks.Clear();
             Login();
         }
 
@@ -324,13 +329,16 @@ namespace PBXCommunicator
                     {
                         string subscriptionType = dataDictionary.ContainsKey("type") ? dataDictionary["type"].ToString()
                             : dataDictionary.ContainsKey("subscription") ? dataDictionary["subscription"].ToString() : string.Empty;
-                        if (_Subscriptions.ContainsKey(subscriptionType))
+                        lock (_ActionCallbacks)
                         {
-                            _Subscriptions[subscriptionType].Callback.Invoke(dataDictionary);
-                        }
-                        else
-                        {
-                            Logger.ErrorFormat("PBX no subscription callback: {0}", str);
+                            if (_Subscriptions.ContainsKey(subscriptionType))
+                            {
+                                _Subscriptions[subscriptionType].Callback.Invoke(dataDictionary);
+                            }
+                            else
+                            {
+                                Logger.ErrorFormat("PBX no subscription callback: {0}", str);
+                            }
                         }
                         found = true;
                     }
@@ -339,14 +347,17 @@ namespace PBXCommunicator
                         string actionId = dataDictionary["actionid"].ToString();
                         // Replies with no matching action ID, such as duplicates or replies to
                         // commands from before a reconnect, are only logged.
-                        if (_ActionCallbacks.ContainsKey(actionId))
+                        lock (_ActionCallbacks)
                         {
-                            _ActionCallbacks[actionId].Invoke(dataDictionary);
-                            _ActionCallbacks.Remove(actionId);
-                        }
-                        else
-                        {
-                            Logger.ErrorFormat("PBX no action callback: {0}", str);
+                            if (_ActionCallbacks.ContainsKey(actionId))
+                            {
+                                _ActionCallbacks[actionId].Invoke(dataDictionary);
+                                _ActionCallbacks.Remove(actionId);
+                            }
+                            else
+                            {
+                                Logger.ErrorFormat("PBX no action callback: {0}", str);
+                            }
                         }
                         found = true;
                     }
@@ -438,10 +449,10 @@ namespace PBXCommunicator
                                         {
 
                                             PBXInData_Sms data = smsSerializer.Deserialize<PBXInData_Sms>(smsReader);
-                                            // The event is raised without a null check, so a push
-                                            // that arrives before anyone has subscribed throws on
-                                            // this thread.
-                                            IncomingSms(data.From, data.Body);
+                                            // A push that arrives before anyone has subscribed is
+                                            // dropped.
+                                            if (IncomingSms != null)
+                                                IncomingSms(data.From, data.Body);
                                         }
                                     });
                                 }
@@ -462,8 +473,8 @@ namespace PBXCommunicator
                             InCallData inData = new InCallData
                             {
                                 Action = data.Action,
-                                PhoneNumber = data.From.CallerIdNum,
-                                CallerId = data.From.CallerIdName,
+                                PhoneNumber = data.From != null ? data.From.CallerIdNum : string.Empty,
+                                CallerId = data.From != null ? data.From.CallerIdName : string.Empty,
                             };
                             if (data.CallPop != null)
                             {
@@ -483,7 +494,7 @@ namespace PBXCommunicator
                                 }
                             }
 
-                            if (string.Compare(inData.Action, "inbound", true) == 0)
+                            if (string.Compare(inData.Action, "inbound", true) == 0 && IncomingCall != null)
                             {
                                 IncomingCall(inData);
                             }
@@ -518,7 +529,8 @@ namespace PBXCommunicator
                                     });
                                 }
 
-                                IncomingFax(inFaxData);
+                                if (IncomingFax != null)
+                                    IncomingFax(inFaxData);
                             }
                             catch (Exception error)
                             {
@@ -560,7 +572,8 @@ namespace PBXCommunicator
                         }
                         catch (Exception error)
                         {
-                            GetPresenceStatesError(error.Message);
+                            if (GetPresenceStatesError != null)
+                                GetPresenceStatesError(error.Message);
                         }
                     });
                 }
@@ -574,29 +587,32 @@ namespace PBXCommunicator
         /// </summary>
         private void SendTypedCommand(PBXTypedCommand command, FuncCallback response, string subscriptionType = null, FuncCallback subscriptionResponse = null)
         {
-            string actionId = GenerateActionID();
-            int retry = 0;
-            while (retry < Const.MaxTryRandomId && _ActionCallbacks.ContainsKey(actionId)) { actionId = GenerateActionID(); retry++; }
-
-            if (retry < Const.MaxTryRandomId)
+            lock (_ActionCallbacks)
             {
-                command.Id = actionId.ToString();
+                string actionId = GenerateActionID();
+                int retry = 0;
+                while (retry < Const.MaxTryRandomId && _ActionCallbacks.ContainsKey(actionId)) { actionId = GenerateActionID(); retry++; }
 
-                if (!string.IsNullOrEmpty(subscriptionType) && subscriptionResponse != null)
+                if (retry < Const.MaxTryRandomId)
                 {
-                    _Subscriptions[subscriptionType] = new Subscription
-                    {
-                        Type = subscriptionType,
-                        Callback = subscriptionResponse
-                    };
-                }
+                    command.Id = actionId.ToString();
 
-                _ActionCallbacks[actionId] = response;
-                SendCommand(command);
-            }
-            else
-            {
-                Logger.ErrorFormat("Cannot generate action ID");
+                    if (!string.IsNullOrEmpty(subscriptionType) && subscriptionResponse != null)
+                    {
+                        _Subscriptions[subscriptionType] = new Subscription
+                        {
+                            Type = subscriptionType,
+                            Callback = subscriptionResponse
+                        };
+                    }
+
+                    _ActionCallbacks[actionId] = response;
+                    SendCommand(command);
+                }
+                else
+                {
+                    Logger.ErrorFormat("Cannot generate action ID");
+                }
             }
         }
 
@@ -638,15 +654,18 @@ namespace PBXCommunicator
         {
             if (command.Command == PBXCommandName.Unsubscribe)
             {
-                foreach (KeyValuePair<string, Subscription> subscription in _Subscriptions)
+                lock (_ActionCallbacks)
                 {
-                    if (subscription.Value.Type == command.Type)
+                    foreach (KeyValuePair<string, Subscription> subscription in _Subscriptions)
                     {
-                        command.Id = subscription.Key;
-                        SendTypedCommand(command, (d) =>
+                        if (subscription.Value.Type == command.Type)
                         {
-                            _Subscriptions.Remove(subscription.Key);
-                        });
+                            command.Id = subscription.Key;
+                            SendTypedCommand(command, (d) =>
+                            {
+                                lock (_ActionCallbacks) _Subscriptions.Remove(subscription.Key);
+                            });
+                        }
                     }
                 }
             }
@@ -655,8 +674,8 @@ namespace PBXCommunicator
         /// <summary>
         /// A valid reply needs a bool "status". A true status raises success. A false status with a
         /// parsable "message" passes that text to onError. Anything else passes the
-        /// invalid-response text, plus the parse error if there was one. onError is required on
-        /// that last path.
+        /// invalid-response text, plus the parse error if there was one. With no onError the
+        /// failure is dropped.
         /// </summary>
         private void CheckCommandResult(IDictionary<string, object> response, OnResultSuccess onSuccess, OnResultError onError)
         {
@@ -692,7 +711,7 @@ namespace PBXCommunicator
                 }
             }
 
-            if(!Ok)
+            if(!Ok && onError != null)
             {
                 onError(strType);
             }
