@@ -39,9 +39,9 @@ namespace OutlookAddIn
         {
             get
             {
-                var folder = _Application.ActiveExplorer().CurrentFolder;
                 try
                 {
+                    var folder = _Application.ActiveExplorer().CurrentFolder;
                     // Outlook selections are 1-based, so the first item is Selection[1], not
                     // Selection[0].
                     if (_Application.ActiveExplorer().Selection.Count > 0)
@@ -256,7 +256,8 @@ namespace OutlookAddIn
         }
 
         /// <summary>
-        /// Falls back to the sender address when no linked contact has a full name.
+        /// Falls back to the sender address when no linked contact has a full name, and to an empty
+        /// string when there is no sender either.
         /// </summary>
         public string ContactName
         {
@@ -267,7 +268,7 @@ namespace OutlookAddIn
                 if (contact != null && !String.IsNullOrEmpty(contact.FullName))
                     return contact.FullName;
                 else
-                    return MailContactAddress.Address;
+                    return MailContactAddress != null ? MailContactAddress.Address : string.Empty;
             }
         }
 
@@ -346,7 +347,8 @@ namespace OutlookAddIn
 
         /// <summary>
         /// Loops until the queue has no more sms items. A queue file is deleted only after its item
-        /// is filed, so an item that fails to file stays in the queue.
+        /// is filed, so an item that fails to file stays in the queue; the loop then stops, and the
+        /// item waits for the next tick.
         /// </summary>
         private void CheckIncomingSms()
         {
@@ -368,6 +370,7 @@ namespace OutlookAddIn
                 catch (Exception e)
                 {
                     Log.ErrorFormat("Error check  sms item: {0}", e.Message);
+                    break;
                 }
             }
             while (data != null);
@@ -421,10 +424,9 @@ namespace OutlookAddIn
                                 // comes from the MIME type so Outlook shows the attachment
                                 // correctly.
                                 string tmpFile = String.Format(Configuration.General.Get().QueueFolder + "\\fax_{0}_{1}.{2}", DateTime.Now.Ticks, data.SenderPhoneNumber, MIMEAssistant.GetFileExt(data.Files[i].MimeType));
-                                FileStream strm = File.Create(tmpFile);
                                 Byte[] bytes =Base64Converter.ConvertFromBase64(data.Files[i].Base64);
-                                strm.Write(bytes, 0, bytes.Length);
-                                strm.Close();
+                                using (FileStream strm = File.Create(tmpFile))
+                                    strm.Write(bytes, 0, bytes.Length);
                                 facItem.Attachments.Add(tmpFile, System.Type.Missing, System.Type.Missing, System.Type.Missing);
                                 // Saved after each attachment, before its temporary file is
                                 // deleted.
