@@ -52,9 +52,8 @@ namespace IntegrationCenter
                         MenuItem newStateMenuItem = new MenuItem(
                             caption,
                             states.Select(s => new MenuItem(s, statusChangeHandler)).ToArray());
-                        // The new item carries only "States", not "States Outgoing", so after the
-                        // first rebuild CheckMenuEnabled no longer matches it.
-                        newStateMenuItem.Tag = _StatesMenuItem;
+                        // The new item keeps "States Outgoing", so CheckMenuEnabled still matches it.
+                        newStateMenuItem.Tag = _StatesMenuItem + " " + _OutgoingMenuItem;
 
                         TrayMenu.MenuItems.Add(i, newStateMenuItem);
                         break;

@@ -78,9 +78,11 @@ namespace IntegrationCenter
             {
                 if (_LastCallInfo != null)
                 {
+                    // The clicked call, even if the field changes before the dispatcher runs this.
+                    InCallData lastCallInfo = _LastCallInfo;
                     System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                     {
-                        App.OpenCallLink(_LastCallInfo);
+                        App.OpenCallLink(lastCallInfo);
                     }));
                 }
             }

@@ -48,12 +48,11 @@ namespace IntegrationCenter
             string myEmail = (this.DataContext as OutFaxData).MyEmail;
             string myPhone = (this.DataContext as OutFaxData).MyPhoneNumber;
 
-            // Lazy query: each enumeration opens new read streams for every file. The
-            // FirstOrDefault check below opens the first file once, and OutgoingFax enumerates it
-            // again.
+            // Lazy query: OutgoingFax enumerates it once, after the checks below, and each file is
+            // read whole, so none stays open.
             var faxFiles = (this.DataContext as OutFaxData).Files.Select(f => new FileFaxData_Stream()
             {
-            	Stream=new FileStream(f.FullName,FileMode.Open,FileAccess.Read),
+            	Stream=new MemoryStream(File.ReadAllBytes(f.FullName)),
                 MimeType=MIMEAssistant.GetMIMEType(f.FullName)
             });
 
@@ -65,7 +64,7 @@ namespace IntegrationCenter
                     ||
                     (Regex.IsMatch(myEmail, Const.EmailCheckRegex)))
                 {
-                    if ((faxFiles.FirstOrDefault()!=null))
+                    if (((this.DataContext as OutFaxData).Files.FirstOrDefault()!=null))
                     {
                         App.RememberedPhone = phoneNumber;
                         foreach (var f in (this.DataContext as OutFaxData).Files)

@@ -26,19 +26,21 @@ namespace IntegrationCenter
         {
             try
             {
-                RegistryKey telKey = Registry.CurrentUser.CreateSubKey("Software\\Classes\\" + ProtocolPrefix, RegistryKeyPermissionCheck.ReadWriteSubTree);
-                telKey.SetValue(string.Empty, ProtocolKeyDefault);
-                // An empty "URL Protocol" value marks the key as a URL scheme handler.
-                telKey.SetValue(ProtocolValueName, string.Empty);
-                RegistryKey reg3 = telKey.CreateSubKey(DefaultIconKey, RegistryKeyPermissionCheck.ReadWriteSubTree);
-                reg3.SetValue(string.Empty, string.Format("\"{0}\",0", appPath));
+                using (RegistryKey telKey = Registry.CurrentUser.CreateSubKey("Software\\Classes\\" + ProtocolPrefix, RegistryKeyPermissionCheck.ReadWriteSubTree))
+                {
+                    telKey.SetValue(string.Empty, ProtocolKeyDefault);
+                    // An empty "URL Protocol" value marks the key as a URL scheme handler.
+                    telKey.SetValue(ProtocolValueName, string.Empty);
+                    using (RegistryKey reg3 = telKey.CreateSubKey(DefaultIconKey, RegistryKeyPermissionCheck.ReadWriteSubTree))
+                        reg3.SetValue(string.Empty, string.Format("\"{0}\",0", appPath));
 
-                RegistryKey reg4 = telKey.CreateSubKey(ShellKey);
-                RegistryKey reg5 = reg4.CreateSubKey(OpenKey);
-                RegistryKey reg6 = reg5.CreateSubKey(CommandKey);
-                // Example: path C:\a\b.exe gives "C:\a\b.exe" call "%1", so the link arrives as
-                // the argument after "call".
-                reg6.SetValue(string.Empty, string.Format("\"{0}\" call \"%1\"", appPath));
+                    using (RegistryKey reg4 = telKey.CreateSubKey(ShellKey))
+                    using (RegistryKey reg5 = reg4.CreateSubKey(OpenKey))
+                    using (RegistryKey reg6 = reg5.CreateSubKey(CommandKey))
+                        // Example: path C:\a\b.exe gives "C:\a\b.exe" call "%1", so the link arrives as
+                        // the argument after "call".
+                        reg6.SetValue(string.Empty, string.Format("\"{0}\" call \"%1\"", appPath));
+                }
             }
             catch (Exception ex)
             {
