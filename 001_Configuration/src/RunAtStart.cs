@@ -38,10 +38,12 @@ namespace Configuration
                 {
                     // OpenSubKey returns null if the Run key is absent; turning the option off
                     // then does nothing.
-                    var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(KeyName, true);
-                    if (key != null && key.GetValue(ValueName) != null)
+                    using (var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(KeyName, true))
                     {
-                        key.DeleteValue(ValueName);
+                        if (key != null && key.GetValue(ValueName) != null)
+                        {
+                            key.DeleteValue(ValueName);
+                        }
                     }
                 }
             }
