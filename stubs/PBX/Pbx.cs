@@ -1,5 +1,6 @@
 // Stand-in phone system (PBX): a WebSocket server on stubs/SuperSocket that speaks the protocol
-// PBXCommunicator speaks (004_PBXCommunicator), answering from its own state. Not the real PBX.
+// PBXCommunicator speaks (PBXCommunicator/src/PBXCommunicator), answering from its own state.
+// Not the real PBX.
 using System;
 using System.Collections.Generic;
 using System.IO;
