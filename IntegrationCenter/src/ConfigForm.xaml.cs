@@ -5,8 +5,6 @@ using Resources;
 
 namespace IntegrationCenter
 {
-    using Configuration;
-
     /// <summary>
     /// Interaction logic for ConfigForm.xaml
     /// </summary>

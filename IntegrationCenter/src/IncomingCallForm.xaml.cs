@@ -38,8 +38,7 @@ namespace IntegrationCenter
                         case InCallType.OutlookContactId:
                             try
                             {
-                                OutlookHandler han = new OutlookHandler();
-                                han.ShowContact(info.Url, info.PhoneNumber);
+                                new OutlookHandler().ShowContact(info.Url, info.PhoneNumber);
                             }
                             catch (System.Exception)
                             {

@@ -56,7 +56,7 @@ namespace IntegrationCenter
                 MimeType=MIMEAssistant.GetMIMEType(f.FullName)
             });
 
-            var gs= Configuration.General.Get();
+            var settings = Configuration.General.Get();
             if (Regex.IsMatch(phoneNumber, global::Resources.ResourceText.PhoneCheckRegex))
             {
                 // An empty e-mail is accepted; a non-empty one must match the pattern.
@@ -71,9 +71,9 @@ namespace IntegrationCenter
                         {
                             // Limit in bytes; for example 5 MB gives 5 * 1024 * 1024 = 5242880.
                             // The long literals keep the product in 64-bit arithmetic.
-                            if (f.Length > gs.MaxTransferFaxSizeMB * 1024L * 1024L)
+                            if (f.Length > settings.MaxTransferFaxSizeMB * 1024L * 1024L)
                             {
-                                System.Windows.Forms.MessageBox.Show(string.Format(global::Resources.ResourceText.FileSizeExceeded, f.Name, gs.MaxTransferFaxSizeMB));
+                                System.Windows.Forms.MessageBox.Show(string.Format(global::Resources.ResourceText.FileSizeExceeded, f.Name, settings.MaxTransferFaxSizeMB));
                                 // Checked before anything is sent or stored, so one oversized file
                                 // cancels the whole fax.
                                 return;

@@ -25,8 +25,7 @@ namespace IntegrationCenter
             else
             {
                 Type t = Type.GetTypeFromCLSID(new Guid("0006F03A-0000-0000-C000-000000000046"));
-                object o = Activator.CreateInstance(t);
-                _Outlook = (Microsoft.Office.Interop.Outlook.Application)o;
+                _Outlook = (Microsoft.Office.Interop.Outlook.Application)Activator.CreateInstance(t);
             }
         }
 

@@ -31,15 +31,15 @@ namespace IntegrationCenter
                     telKey.SetValue(string.Empty, ProtocolKeyDefault);
                     // An empty "URL Protocol" value marks the key as a URL scheme handler.
                     telKey.SetValue(ProtocolValueName, string.Empty);
-                    using (RegistryKey reg3 = telKey.CreateSubKey(DefaultIconKey, RegistryKeyPermissionCheck.ReadWriteSubTree))
-                        reg3.SetValue(string.Empty, string.Format("\"{0}\",0", appPath));
+                    using (RegistryKey iconKey = telKey.CreateSubKey(DefaultIconKey, RegistryKeyPermissionCheck.ReadWriteSubTree))
+                        iconKey.SetValue(string.Empty, string.Format("\"{0}\",0", appPath));
 
-                    using (RegistryKey reg4 = telKey.CreateSubKey(ShellKey))
-                    using (RegistryKey reg5 = reg4.CreateSubKey(OpenKey))
-                    using (RegistryKey reg6 = reg5.CreateSubKey(CommandKey))
+                    using (RegistryKey shellKey = telKey.CreateSubKey(ShellKey))
+                    using (RegistryKey openKey = shellKey.CreateSubKey(OpenKey))
+                    using (RegistryKey commandKey = openKey.CreateSubKey(CommandKey))
                         // Example: path C:\a\b.exe gives "C:\a\b.exe" call "%1", so the link arrives as
                         // the argument after "call".
-                        reg6.SetValue(string.Empty, string.Format("\"{0}\" call \"%1\"", appPath));
+                        commandKey.SetValue(string.Empty, string.Format("\"{0}\" call \"%1\"", appPath));
                 }
             }
             catch (Exception ex)

@@ -66,7 +66,7 @@ namespace OutlookAddIn
         public void Start(Outlook.Application app)
         {
             General settings = Configuration.General.Get();
-            ((Configuration.RegistryKey)settings).Read();
+            settings.Read();
 
             log4net.Config.XmlConfigurator.Configure();
 
@@ -81,7 +81,7 @@ namespace OutlookAddIn
 
             _PollingTimer = new Timer();
             _PollingTimer.Interval = settings.UIUpdateTimeout;
-            _PollingTimer.Tick += new EventHandler((object into, EventArgs e) => OnPollingTimer());
+            _PollingTimer.Tick += new EventHandler((object sender, EventArgs e) => OnPollingTimer());
             _PollingTimer.Start();
         }
 
@@ -154,8 +154,7 @@ namespace OutlookAddIn
                 try
                 {
                     Outlook.Inspector insp = MailItem.GetInspector;
-                    string s = ((Microsoft.Office.Interop.Word.Document)insp.WordEditor).Application.Selection.Text;
-                    return s;
+                    return ((Microsoft.Office.Interop.Word.Document)insp.WordEditor).Application.Selection.Text;
                 }
                 catch
                 {
@@ -415,8 +414,8 @@ namespace OutlookAddIn
                     data = MessageQueueManager.CheckReadItem<InFaxData>(Configuration.General.Get().QueueFolder, "fax", out processedFileName);
                     if (data != null)
                     {
-                        var facItem = _FaxFolderHandler.AddAnItem(data.SenderPhoneNumber, String.Format("{0}{1}", ResourceText.FAXSubj, data.SenderPhoneNumber), data.Message != null ? data.Message : string.Empty, data.Guid);
-                        if (facItem != null)
+                        var faxItem = _FaxFolderHandler.AddAnItem(data.SenderPhoneNumber, String.Format("{0}{1}", ResourceText.FAXSubj, data.SenderPhoneNumber), data.Message != null ? data.Message : string.Empty, data.Guid);
+                        if (faxItem != null)
                         {
                             for (int i = 0; i < data.FileCount; i++)
                             {
@@ -427,10 +426,10 @@ namespace OutlookAddIn
                                 Byte[] bytes =Base64Converter.ConvertFromBase64(data.Files[i].Base64);
                                 using (FileStream strm = File.Create(tmpFile))
                                     strm.Write(bytes, 0, bytes.Length);
-                                facItem.Attachments.Add(tmpFile, System.Type.Missing, System.Type.Missing, System.Type.Missing);
+                                faxItem.Attachments.Add(tmpFile, System.Type.Missing, System.Type.Missing, System.Type.Missing);
                                 // Saved after each attachment, before its temporary file is
                                 // deleted.
-                                facItem.Save();
+                                faxItem.Save();
                                 File.Delete(tmpFile);
                             }
                         }

@@ -211,7 +211,7 @@ namespace PBXCommunicator
             // With no sender given, the first SMS number from login is used. SmsIds is set only
             // after login with SMS enabled; before that the SMS goes out with no sender.
             if (string.IsNullOrEmpty(from) && SmsIds != null && SmsIds.Count > 0)
-                from = SmsIds[0].ToString();
+                from = SmsIds[0];
             SendTypedCommand(new PBXCommand_SendSms(from, number, text), (resultDic) =>
             {
                 CheckCommandResult(resultDic, OutgoingSmsSuccess, OutgoingSmsError);
@@ -461,8 +461,7 @@ namespace PBXCommunicator
                         }
                     });
 
-                    Configuration.General generalCfg = Configuration.General.Get();
-                    if (generalCfg.EnabledCall)
+                    if (cfg.EnabledCall)
                     {
                         SendTypedCommand(new PBXCommand_SubscribeCall(), (d) =>
                         {
@@ -503,7 +502,7 @@ namespace PBXCommunicator
 
                     // Any parse error in a fax push is caught and logged, so one bad push does not
                     // stop later ones from being handled.
-                    if (generalCfg.EnabledFax)
+                    if (cfg.EnabledFax)
                     {
                         SendTypedCommand(new PBXCommand_SubscribeFax(), (d) =>
                         {
@@ -554,7 +553,7 @@ namespace PBXCommunicator
                             CurrentPresenceState = new PresenceState
                             {
                                 Message = data.Message != null ? data.Message : string.Empty,
-                                Type = data.Type != null ? data.Type.ToString() : string.Empty
+                                Type = data.Type != null ? data.Type : string.Empty
                             };
                         }
                     });
@@ -595,7 +594,7 @@ namespace PBXCommunicator
 
                 if (retry < Const.MaxTryRandomId)
                 {
-                    command.Id = actionId.ToString();
+                    command.Id = actionId;
 
                     if (!string.IsNullOrEmpty(subscriptionType) && subscriptionResponse != null)
                     {
@@ -641,8 +640,7 @@ namespace PBXCommunicator
 
         private string GenerateActionID()
         {
-            Int32 id = _Random.Next();
-            return id.ToString();
+            return _Random.Next().ToString();
         }
 
         /// <summary>
