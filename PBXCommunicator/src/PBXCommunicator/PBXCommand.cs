@@ -112,14 +112,14 @@ namespace PBXCommunicator
     /// <summary>
     /// Pushes a new presence state chosen by its numeric sid.
     /// </summary>
-    public class PBXCommand_SetPresenseState : PBXTypedCommand
+    public class PBXCommand_SetPresenceState : PBXTypedCommand
     {
         [JsonProperty("data")]
         public StateData Data { get; private set; }
         /// <summary>
         /// The sid is a number taken as given; no range check is made here.
         /// </summary>
-        public  PBXCommand_SetPresenseState( int sid)
+        public  PBXCommand_SetPresenceState( int sid)
         {
             Command = "push";
             Type = "presence";

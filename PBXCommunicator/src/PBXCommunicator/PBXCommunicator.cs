@@ -246,7 +246,7 @@ namespace PBXCommunicator
             {
                 if (string.Compare(state.Type, stateType, true) == 0)
                 {
-                    SendTypedCommand(new PBXCommand_SetPresenseState(state.Id), (resultDic) =>
+                    SendTypedCommand(new PBXCommand_SetPresenceState(state.Id), (resultDic) =>
                         {
                             // After a successful set, the state is read back instead of being
                             // assumed, so CurrentPresenceState reflects what the server actually
@@ -254,7 +254,7 @@ namespace PBXCommunicator
                             CheckCommandResult(resultDic, () =>
                             {
                                 //verify state is changed
-                                GetCurrentPresenseState();
+                                GetCurrentPresenceState();
                             }, SetStateError);
                         });
                     break;
@@ -286,7 +286,7 @@ namespace PBXCommunicator
         /// Only closes the socket. OnClose then marks the status Disconnected, and the next OnTimer
         /// reconnects.
         /// </summary>
-        private void OnError(string errorCode)
+        private void OnError(string errorText)
         {
             //reconnect timer will reconnect it
             DisconnectSocketClient();
@@ -542,7 +542,7 @@ namespace PBXCommunicator
                     // pushes report only later changes.
                     SendTypedCommand(new PBXCommand_SubscribePresenceStates(), (d) =>
                     {
-                        GetCurrentPresenseState();
+                        GetCurrentPresenceState();
                     }, "presence", (dic) =>
                     {
                         string dataString = dic["data"].ToString();
@@ -678,7 +678,7 @@ namespace PBXCommunicator
         private void CheckCommandResult(IDictionary<string, object> response, OnResultSuccess onSuccess, OnResultError onError)
         {
             bool Ok = false;
-            string strType = Resources.ResourceText.InvalidResponse;
+            string errorText = Resources.ResourceText.InvalidResponse;
 
             if (response.ContainsKey("status") && response["status"].GetType() == typeof(bool))
             {
@@ -704,18 +704,18 @@ namespace PBXCommunicator
                     }
                     catch (Exception error)
                     {
-                        strType += ": " + error.Message;
+                        errorText += ": " + error.Message;
                     }
                 }
             }
 
             if(!Ok && onError != null)
             {
-                onError(strType);
+                onError(errorText);
             }
         }
 
-        private void GetCurrentPresenseState()
+        private void GetCurrentPresenceState()
         {
             SendTypedCommand(new PBXCommand_GetExtensionState(), (dic) =>
             {
